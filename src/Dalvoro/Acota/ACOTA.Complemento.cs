@@ -55,6 +55,14 @@ namespace Dalvoro.Acota
         /// </summary>
         private const int ID_GRUPO = 7140;
 
+        // Tipos de documento, con los valores de swDocumentTypes_e.
+        internal static class Doc
+        {
+            public const int Pieza = (int)swDocumentTypes_e.swDocPART;
+            public const int Conjunto = (int)swDocumentTypes_e.swDocASSEMBLY;
+            public const int Plano = (int)swDocumentTypes_e.swDocDRAWING;
+        }
+
         // Valores que devuelven las funciones de activacion de comandos.
         private const int DESHABILITADO = 0;
         /// <summary>

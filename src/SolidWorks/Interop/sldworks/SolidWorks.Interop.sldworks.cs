@@ -132,4 +132,141 @@ namespace SolidWorks.Interop.sldworks
         [return: MarshalAs(UnmanagedType.BStr)]
         string GetReferencedModelName();
     }
+
+    [ComImport]
+    [TypeIdentifier]
+    [Guid("5C1A8E2D-3B7F-4E60-9A14-6D2F0B8C7E31")]
+    public interface CommandGroup
+    {
+        /// <summary>
+        /// Both icon lists take an array of image paths, one per icon size.
+        /// </summary>
+        object IconList
+        {
+            [DispId(1)]
+            [return: MarshalAs(UnmanagedType.Struct)]
+            get;
+            [DispId(1)]
+            [param: MarshalAs(UnmanagedType.Struct)]
+            set;
+        }
+
+        object MainIconList
+        {
+            [DispId(2)]
+            [return: MarshalAs(UnmanagedType.Struct)]
+            get;
+            [DispId(2)]
+            [param: MarshalAs(UnmanagedType.Struct)]
+            set;
+        }
+
+        bool HasToolbar
+        {
+            [DispId(3)]
+            get;
+            [DispId(3)]
+            set;
+        }
+
+        bool HasMenu
+        {
+            [DispId(4)]
+            get;
+            [DispId(4)]
+            set;
+        }
+
+        /// <summary>
+        /// Returns the index of the new item; get_CommandID turns it into the command id.
+        /// </summary>
+        [DispId(5)]
+        int AddCommandItem2([In][MarshalAs(UnmanagedType.BStr)] string Name, [In] int Position, [In][MarshalAs(UnmanagedType.BStr)] string HintString, [In][MarshalAs(UnmanagedType.BStr)] string ToolTip, [In] int ImageListIndex, [In][MarshalAs(UnmanagedType.BStr)] string CallbackFunction, [In][MarshalAs(UnmanagedType.BStr)] string EnableMethod, [In] int UserID, [In] int MenuTBOption);
+
+        [DispId(6)]
+        bool Activate();
+
+        [DispId(7)]
+        int get_CommandID([In] int Index);
+    }
+
+    [ComImport]
+    [TypeIdentifier]
+    [Guid("7E4B2A90-1D6C-4F38-B5E2-0A9C3D71F462")]
+    public interface CommandManager
+    {
+        /// <summary>
+        /// True when ids saved for the group exist; they arrive in IDs as an int array.
+        /// </summary>
+        [DispId(1)]
+        bool GetGroupDataFromRegistry([In] int UserID, [MarshalAs(UnmanagedType.Struct)] out object IDs);
+
+        [DispId(2)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        CommandGroup CreateCommandGroup2([In] int UserID, [In][MarshalAs(UnmanagedType.BStr)] string Title, [In][MarshalAs(UnmanagedType.BStr)] string ToolTip, [In][MarshalAs(UnmanagedType.BStr)] string Hint, [In] int Position, [In] bool IgnorePreviousVersion, [In][Out] ref int Errors);
+
+        [DispId(3)]
+        bool RemoveCommandGroup([In] int UserID);
+
+        [DispId(4)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        CommandTab GetCommandTab([In] int DocType, [In][MarshalAs(UnmanagedType.BStr)] string Name);
+
+        [DispId(5)]
+        bool RemoveCommandTab([In][MarshalAs(UnmanagedType.Interface)] CommandTab Tab);
+
+        [DispId(6)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        CommandTab AddCommandTab([In] int DocType, [In][MarshalAs(UnmanagedType.BStr)] string Name);
+    }
+
+    [ComImport]
+    [TypeIdentifier]
+    [Guid("A3D95F17-6C28-4B0E-8E41-2F7B6C0D9A58")]
+    public interface CommandTab
+    {
+        [DispId(1)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        CommandTabBox AddCommandTabBox();
+    }
+
+    [ComImport]
+    [TypeIdentifier]
+    [Guid("B8F03C64-2E9A-4D17-A6B3-5C81E4F0D729")]
+    public interface CommandTabBox
+    {
+        /// <summary>
+        /// CommandIDs and TextDisplayStyles run in parallel, one style per command.
+        /// </summary>
+        [DispId(1)]
+        bool AddCommands([In] int[] CommandIDs, [In] int[] TextDisplayStyles);
+    }
+
+    /// <summary>
+    /// The document type that OpenDoc6 returns, with the members of IModelDoc2.
+    /// </summary>
+    [ComImport]
+    [TypeIdentifier]
+    [Guid("D2E6A4B1-9F35-4C82-B07D-3E1A5F8C6B94")]
+    public interface ModelDoc2 : IModelDoc2
+    {
+    }
+
+    [ComImport]
+    [TypeIdentifier]
+    [Guid("E9C17B3A-4D52-4F06-8B9E-1A6D2C5F0E83")]
+    public interface TaskpaneView
+    {
+        /// <summary>
+        /// Shows the window whose handle is given, as a 64-bit value, inside the pane.
+        /// </summary>
+        [DispId(1)]
+        bool DisplayWindowFromHandlex64([In] long Handle);
+
+        [DispId(2)]
+        bool ShowView();
+
+        [DispId(3)]
+        bool DeleteView();
+    }
 }
