@@ -3,7 +3,8 @@
 No es ACOTA: responde solo a las peticiones que hace el complemento, a partir de lo que recibe
 y de los archivos que nombra. No dibuja planos: no tiene licencia ni clave, así que las
 acciones que generan planos ("plano", "proponer", "lote") responden 402 y "estado" da
-puede_trabajar false. Las demás acciones se siguen en unas pocas consultas hasta su resultado.
+puede_trabajar false. Las ventanas que se le piden se escriben en la salida y en
+ventanas.txt de la carpeta de datos. Las demás acciones se siguen en unas pocas consultas hasta su resultado.
 
 Se arranca como la instalación real: runtime/pythonw.exe acota_lanzador.py --sin-navegador.
 La carpeta de datos es ACOTA_DATOS, o Dalvoro/ACOTA en la carpeta de datos del usuario; de ahí
@@ -166,7 +167,10 @@ class Servicio(BaseHTTPRequestHandler):
             if metodo == "POST" and ruta == "/api/complemento/documento":
                 return self.responder(200, est.documento(datos.get("ruta", ""), datos.get("modelo", "")))
             if metodo == "POST" and ruta == "/api/complemento/ventana":
-                print("ventana:", json.dumps(datos, ensure_ascii=False), flush=True)
+                linea = json.dumps(datos, ensure_ascii=False)
+                print("ventana:", linea, flush=True)
+                with open(os.path.join(carpeta_datos(), "ventanas.txt"), "a", encoding="utf-8") as f:
+                    f.write(linea + "\n")
                 return self.responder(200, {"abierta": datos.get("vista") or datos.get("accion") or ""})
             if metodo == "POST" and ruta == "/api/complemento/encargo":
                 if datos.get("accion") in ACCIONES_CON_LICENCIA:
