@@ -35,10 +35,7 @@ namespace Dalvoro.Acota.Pruebas
             // ApplicationData (config.json de Idioma y el registro) y ACOTA_DATOS caen en la misma carpeta.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Raiz);
             Environment.SetEnvironmentVariable("ACOTA_DATOS", Datos);
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            Puerto = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            Puerto = PuertoLibre();
             Configurar("\"idioma\": \"es\"");
             Registry.CurrentUser.DeleteSubKeyTree(GestorCAD.CLAVE, false);
 
@@ -55,6 +52,15 @@ namespace Dalvoro.Acota.Pruebas
             t.IsBackground = true;
             t.Start();
             listo.WaitOne();
+        }
+
+        public static int PuertoLibre()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int p = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return p;
         }
 
         public static void Configurar(string extra)

@@ -82,13 +82,9 @@ namespace Dalvoro.Acota.Pruebas
         // Apunta config.json a un puerto donde no escucha nadie mientras corre la accion.
         static void TcpPuertoCerrado(Action accion)
         {
-            System.Net.Sockets.TcpListener l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            l.Start();
-            int libre = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
             try
             {
-                File.WriteAllText(Path.Combine(Entorno.Datos, "config.json"), "{\"puerto\": " + libre + "}");
+                File.WriteAllText(Path.Combine(Entorno.Datos, "config.json"), "{\"puerto\": " + Entorno.PuertoLibre() + "}");
                 accion();
             }
             finally { Entorno.Configurar("\"idioma\": \"es\""); }

@@ -137,6 +137,24 @@ namespace Dalvoro.Acota.Pruebas
             }
         }
 
+        [Fact]
+        public void ConUnPlanoAlDiaPreguntaAntesDeGenerarOtro()
+        {
+            string c = Entorno.Carpeta("bancada.sldasm", "soporte.sldprt", "soporte.slddrw");
+            using (Sesion s = new Sesion())
+            {
+                s.Orden("abrir " + Path.Combine(c, "bancada.sldasm"));
+                s.Orden("ejecutar CmdAnadir");
+                Assert.True(s.EsperarEscrito("estado: ACOTA: Hecho bancada.sldasm"));
+                s.Orden("abrir " + Path.Combine(c, "soporte.sldprt"));
+                s.Cad.Responder(false);
+                s.Orden("ejecutar CmdPlano");
+                Assert.True(s.EsperarEscrito("mensaje: soporte.sldprt ya tiene un plano al día:"));
+                Assert.True(Entorno.Esperar(() => !s.Textos().Contains("Conectando con ACOTA")));
+                Assert.False(s.Escrito("mensaje: ACOTA necesita una licencia"));
+            }
+        }
+
         [Theory]
         [InlineData("CmdRevisar")]
         [InlineData("CmdExportar")]

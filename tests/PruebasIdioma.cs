@@ -13,11 +13,16 @@ namespace Dalvoro.Acota.Pruebas
         static void Empezar(string config)
         {
             File.WriteAllText(Path.Combine(Entorno.Datos, "config.json"), config);
+            Olvidar();
+        }
+
+        static void Olvidar()
+        {
             foreach (string campo in new[] { "codigo", "exactos", "patrones" })
                 typeof(Idioma).GetField(campo, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
-        static void Terminar() { Empezar("{}"); Entorno.Configurar("\"idioma\": \"es\""); }
+        static void Terminar() { Entorno.Configurar("\"idioma\": \"es\""); Olvidar(); }
 
         [Theory]
         [InlineData("{\"idioma\": \"en-US\"}", "en")]
