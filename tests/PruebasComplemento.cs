@@ -122,15 +122,21 @@ namespace Dalvoro.Acota.Pruebas
             }
         }
 
+        // Da de alta en ACOTA el conjunto bancada.sldasm de la carpeta y espera a que termine.
+        static void AnadirAlProyecto(Sesion s, string carpeta)
+        {
+            s.Orden("abrir " + Path.Combine(carpeta, "bancada.sldasm"));
+            s.Orden("ejecutar CmdAnadir");
+            Assert.True(s.EsperarEscrito("estado: ACOTA: Hecho bancada.sldasm"));
+        }
+
         [Fact]
         public void AnadirDaDeAltaElProyectoQueElPanelMuestraDespues()
         {
             string c = Entorno.Carpeta("bancada.sldasm", "soporte.sldprt", "soporte.slddrw");
             using (Sesion s = new Sesion())
             {
-                s.Orden("abrir " + Path.Combine(c, "bancada.sldasm"));
-                s.Orden("ejecutar Añadir a ACOTA");
-                Assert.True(s.EsperarEscrito("estado: ACOTA: Hecho bancada.sldasm"));
+                AnadirAlProyecto(s, c);
                 s.Orden("abrir " + Path.Combine(c, "soporte.sldprt"));
                 Assert.True(s.EsperarTexto("Proyecto: " + Path.GetFileName(c)));
                 Assert.True(s.EsperarTexto("Sin leer · plano al día"));
@@ -143,9 +149,7 @@ namespace Dalvoro.Acota.Pruebas
             string c = Entorno.Carpeta("bancada.sldasm", "soporte.sldprt", "soporte.slddrw");
             using (Sesion s = new Sesion())
             {
-                s.Orden("abrir " + Path.Combine(c, "bancada.sldasm"));
-                s.Orden("ejecutar CmdAnadir");
-                Assert.True(s.EsperarEscrito("estado: ACOTA: Hecho bancada.sldasm"));
+                AnadirAlProyecto(s, c);
                 s.Orden("abrir " + Path.Combine(c, "soporte.sldprt"));
                 s.Cad.Responder(false);
                 s.Orden("ejecutar CmdPlano");
@@ -163,9 +167,7 @@ namespace Dalvoro.Acota.Pruebas
             string c = Entorno.Carpeta("bancada.sldasm", "bancada.slddrw");
             using (Sesion s = new Sesion())
             {
-                s.Orden("abrir " + Path.Combine(c, "bancada.sldasm"));
-                s.Orden("ejecutar CmdAnadir");
-                Assert.True(s.EsperarEscrito("estado: ACOTA: Hecho bancada.sldasm"));
+                AnadirAlProyecto(s, c);
                 s.Orden("abrir " + Path.Combine(c, "bancada.slddrw"));
                 s.Orden("ejecutar " + funcion);
                 Assert.True(s.EsperarEscrito("estado: ACOTA: Hecho bancada.slddrw"));
