@@ -62,6 +62,21 @@ namespace Dalvoro.Acota.Pruebas
         }
 
         [Fact]
+        public void LosMarcadoresNumeradosDeLaTraduccionTomanSuValor()
+        {
+            string pt = Path.Combine(Complemento.CarpetaInstalacion(), "acota", "web", "static", "i18n", "pt.json");
+            try
+            {
+                File.WriteAllText(pt, "{\"No se ha podido guardar «{}» (código {}). Guárdalo a mano y repite.\": "
+                    + "\"Código {1}: não foi possível guardar «{0}».\"}");
+                Empezar("{\"idioma\": \"pt\"}");
+                Assert.Equal("Código 3: não foi possível guardar «x.sldprt».",
+                    Idioma.F("No se ha podido guardar «{}» (código {}). Guárdalo a mano y repite.", "x.sldprt", 3));
+            }
+            finally { File.Delete(pt); Terminar(); }
+        }
+
+        [Fact]
         public void EnEspanolNoSeTraduceNada()
         {
             try

@@ -1095,16 +1095,16 @@ namespace Dalvoro.Acota
             // out without it.
             if (token.Length > 0) req.Headers["X-ACOTA-Token"] = token;
 
-            // Only calls with a body write one. Get and the health probe pass null.
-            if (cuerpo != null)
-            {
-                byte[] datos = Encoding.UTF8.GetBytes(cuerpo);
-                req.ContentType = "application/json; charset=utf-8";
-                req.ContentLength = datos.Length;
-                using (Stream s = req.GetRequestStream()) s.Write(datos, 0, datos.Length);
-            }
             try
             {
+                // Only calls with a body write one. Get and the health probe pass null.
+                if (cuerpo != null)
+                {
+                    byte[] datos = Encoding.UTF8.GetBytes(cuerpo);
+                    req.ContentType = "application/json; charset=utf-8";
+                    req.ContentLength = datos.Length;
+                    using (Stream s = req.GetRequestStream()) s.Write(datos, 0, datos.Length);
+                }
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                 using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                     return sr.ReadToEnd();

@@ -256,9 +256,12 @@ namespace Dalvoro.Acota
             // null values become empty strings; other values use ToString.
             foreach (object v in valores) s.Add(v == null ? "" : v.ToString());
             // A template such as "Guardar {}" has no exact entry, because keys with {} become
-            // patterns; its pattern captures the "{}" itself, which Buscar leaves untouched, so
-            // the translated template still carries the placeholder that Rellenar then fills.
-            string p = Codigo == "es" ? plantilla : T(plantilla);
+            // patterns; its placeholders are numbered first, so the pattern captures "{0}", "{1}"...,
+            // which Buscar leaves untouched, and a translation that reorders them with "{1} ... {0}"
+            // still carries each value's own number for Rellenar to fill.
+            int n = 0;
+            string numerada = Regex.Replace(plantilla, @"\{\}", delegate (Match m) { return "{" + n++ + "}"; });
+            string p = Codigo == "es" ? numerada : T(numerada);
             return Rellenar(p, s);
         }
     }

@@ -356,13 +356,14 @@ namespace Dalvoro.Acota
             // true. No error handler is passed, so a failed request goes to Fallo.
             if (string.IsNullOrEmpty(d.Ruta) || !cliente.EnMarchaRapido()) return;
             // Plain strings are copied for the delegate so the pool thread does not read the
-            // document object.
+            // document object. A reply that arrives after another document became active is
+            // not painted.
             string ruta = d.Ruta, modelo = d.Modelo;
             EnSegundoPlano(delegate
             {
                 return cliente.Post("/api/complemento/documento",
                     Cuerpo("ruta", ruta, "modelo", modelo));
-            }, PintarDocumento, null);
+            }, delegate (Dictionary<string, object> r) { if (clave == ultimoDoc) PintarDocumento(r); }, null);
         }
 
         void PintarDocumento(Dictionary<string, object> r)
