@@ -279,9 +279,8 @@ namespace Dalvoro.Acota
             grupo.MainIconList = Tira("principal");
 
             // Every item goes into both the menu and the toolbar.
-            int flags = (int)(
-                (int)swCommandItemType_e.swMenuItem |
-                (int)swCommandItemType_e.swToolbarItem);
+            int flags = (int)swCommandItemType_e.swMenuItem |
+                (int)swCommandItemType_e.swToolbarItem;
 
             // idxs keeps, in COMANDOS order, the index returned for each item, so that
             // get_CommandID(idxs[i]) later gives the runtime command id for the tab buttons.
@@ -879,9 +878,9 @@ namespace Dalvoro.Acota
         {
             try
             {
-                string virtual_ = Environment.GetEnvironmentVariable("ACOTA_DATOS");
-                if (!string.IsNullOrEmpty(virtual_) && virtual_.Trim().Length > 0)
-                    return virtual_.Trim();
+                string carpeta = Environment.GetEnvironmentVariable("ACOTA_DATOS");
+                if (!string.IsNullOrEmpty(carpeta) && carpeta.Trim().Length > 0)
+                    return carpeta.Trim();
             }
             catch { }
             return Path.Combine(Environment.GetFolderPath(

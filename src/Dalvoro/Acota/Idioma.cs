@@ -236,8 +236,8 @@ namespace Dalvoro.Acota
             // Spanish is the source language, so its texts pass through without loading any table.
             if (string.IsNullOrEmpty(texto) || Codigo == "es") return texto;
             Cargar();
-            string plan = Buscar(texto, 0);
-            if (plan != null) return plan;
+            string traduccion = Buscar(texto, 0);
+            if (traduccion != null) return traduccion;
             // Diálogos multilínea: se traduce por tramos sueltos.
             if (texto.IndexOf('\n') >= 0)
             {
